@@ -255,9 +255,7 @@ namespace EBEditor {
                 e.x = (ushort)((data & EVT20_X_MASK) >> EVT20_X_SFT);
                 e.y = (ushort)((data & EVT20_Y_MASK) >> EVT20_Y_SFT);
                 e.p = 1;
-                // The whole word is passed with n=32 as the mask, so the count depends on which of
-                // the word's low bits are set, not on one event.
-                this.addNumEvent(data, 32, this.e);
+                this.addNumEvent(1, 1, this.e);
                 this.addEvent(e, polarity);
                 this.updateImage(e, polarity);
                 break;
@@ -322,8 +320,7 @@ namespace EBEditor {
             // from that point and does not restart at zero.
             this.e.t = this.indexArray[offset].t & 0x00000003ffffffff;
             this.currTime = this.indexArray[offset].t;
-            // prevData is not cleared here, so a partial word left by an earlier call is ORed into
-            // the first word.
+            this.prevData = 0;
             this.byteCnt = 0;
             for (int i=pointer; i<rawData.Length; i++) {
                 this.prevData |= (ulong)rawData[i] << (this.byteCnt*8);
@@ -420,6 +417,7 @@ namespace EBEditor {
             this.e.p = this.indexArray[offset].p;
             this.e.t = this.indexArray[offset].t & 0x00000003ffffffff;
             this.currTime = this.indexArray[offset].t;
+            this.prevData = 0;
             this.byteCnt = 0;
             for (int i=pointer; i<rawData.Length; i++) {
                 this.prevData |= (ulong)rawData[i] << (this.byteCnt*8);
@@ -464,6 +462,7 @@ namespace EBEditor {
                 this.prev_cmd = curr_cmd;
                 break;
             case VECT_12:
+                this.addNumEvent(data, 12, e);
                 for (int i=0; i<12; i++) {
                     if ((data & (1<<i)) != 0) {
                         this.addEvent(e_based, polarity);
@@ -471,12 +470,10 @@ namespace EBEditor {
                     }
                     this.e_based.x++;
                 }
-                // The count uses e for position, and because of the shared reference above that is
-                // the already-advanced x.
-                this.addNumEvent(data, 12, e);
                 this.prev_cmd = curr_cmd;
                 break;
             case VECT_8:
+                this.addNumEvent(data, 8, e);
                 for (int i=0; i<8; i++) {
                     if ((data & (1<<i)) != 0) {
                         this.addEvent(e_based, polarity);
@@ -484,7 +481,6 @@ namespace EBEditor {
                     }
                     this.e_based.x++;
                 }
-                this.addNumEvent(data, 8, e);
                 this.prev_cmd = curr_cmd;
                 break;
             case EVT_TIME_LOW:
@@ -551,6 +547,7 @@ namespace EBEditor {
             this.e.p = this.indexArray[offset].p;
             this.e.t = this.indexArray[offset].t & 0x0000000000ffffff;
             this.currTime = this.indexArray[offset].t;
+            this.prevData = 0;
             this.byteCnt = 0;
             for (int i=pointer; i<rawData.Length; i++) {
                 this.prevData |= (ulong)rawData[i] << (this.byteCnt*8);
@@ -668,7 +665,7 @@ namespace EBEditor {
                 e.x = (ushort)((data & EVT20_X_MASK) >> EVT20_X_SFT);
                 e.y = (ushort)((data & EVT20_Y_MASK) >> EVT20_Y_SFT);
                 e.p = 1;
-                this.addNumEvent(data, 32, this.e);
+                this.addNumEvent(1, 1, this.e);
                 break;
             case EVT20_TIME_HIGH:
                 this.e.t = (ulong)(data & EVT20_HTIM_MASK) << 6;
@@ -825,9 +822,7 @@ namespace EBEditor {
         }
 
         /// <summary>
-        /// Index pass for 16-bit words. It tracks time and counts without drawing. For vector
-        /// words, begin and last time come from e.t, which holds only the low 24 bits and not the
-        /// extended currTime.
+        /// Index pass for 16-bit words. It tracks time and counts without drawing.
         /// </summary>
         private void indexSub_30(ushort data) {
             this.curr_cmd = (ushort)(data & EVT30_MASK);
@@ -853,18 +848,18 @@ namespace EBEditor {
                 break;
             case VECT_12:
                 if (this.numPosEvent == 0 && this.numNegEvent == 0) {
-                    this.beginTime = this.e.t;
+                    this.beginTime = this.currTime;
                 } else {
-                    this.lastTime = this.e.t;
+                    this.lastTime = this.currTime;
                 }
                 this.addNumEvent(data, 12, this.e);
                 this.prev_cmd = this.curr_cmd;
                 break;
             case VECT_8:
                 if (this.numPosEvent == 0 && this.numNegEvent == 0) {
-                    this.beginTime = this.e.t;
+                    this.beginTime = this.currTime;
                 } else {
-                    this.lastTime = this.e.t;
+                    this.lastTime = this.currTime;
                 }
                 this.addNumEvent(data, 8, this.e);
                 this.prev_cmd = this.curr_cmd;

@@ -65,7 +65,19 @@ namespace EBEditor.Tests {
             ev.decodeUntilTime(body, from, to, polarity);
         }
 
+        static string Listed(EventBase ev) {
+            return string.Join(" ", ev.eventList.Select(e => $"{e.t}:{e.x},{e.y},{e.p}"));
+        }
+
+        static int Drawn(EventBase ev, byte attr) {
+            int n = 0;
+            foreach (byte v in ev.image) if (v != EventBase.ATTR_NONE && (v & EventBase.ATTR_SELECTED) == attr) n++;
+            return n;
+        }
+
         [Theory]
+        [InlineData(EventBase.FMT_EVT20, 50)]
+        [InlineData(EventBase.FMT_EVT21, 51)]
         [InlineData(EventBase.FMT_EVT30, 52)]
         public void Open_IndexesTimeRangeAndCountsEvents(int format, int pos) {
             var body = Series(format);
@@ -78,6 +90,74 @@ namespace EBEditor.Tests {
             View(ev, body, 1600, 6600, EventBase.POL_BOTH);
             Assert.Equal(pos, ev.numPosEvent);
             Assert.Equal(pos + 50, ev.eventList.Count);
+        }
+
+        [Theory]
+        [InlineData(EventBase.POL_BOTH, 20)]
+        [InlineData(EventBase.POL_POS_ONLY, 10)]
+        [InlineData(EventBase.POL_NEG_ONLY, 10)]
+        public void View_ListsAndDrawsTheWindowWithThePolarityFilter(int polarity, int listed) {
+            var body = Series(EventBase.FMT_EVT30);
+            var ev = Open(EventBase.FMT_EVT30, body);
+            View(ev, body, 3100, 4100, polarity);
+
+            Assert.Equal(10, ev.numPosEvent);
+            Assert.Equal(10, ev.numNegEvent);
+            Assert.Equal(listed, ev.eventList.Count);
+            Assert.Equal(listed, Drawn(ev, 0));
+            Assert.All(ev.eventList, e => Assert.InRange(e.t, 3100UL, 4099UL));
+            if (polarity == EventBase.POL_POS_ONLY) Assert.All(ev.eventList, e => Assert.Equal(1, e.p));
+            if (polarity == EventBase.POL_NEG_ONLY) Assert.All(ev.eventList, e => Assert.Equal(0, e.p));
+        }
+
+        [Theory]
+        [InlineData(EventBase.FMT_EVT20)]
+        [InlineData(EventBase.FMT_EVT21)]
+        [InlineData(EventBase.FMT_EVT30)]
+        public void View_AfterAWindowThatStoppedEarly_DecodesAsAFreshDecoder(int format) {
+            var body = Series(format);
+            var ev = Open(format, body);
+            View(ev, body, 3100, 4000, EventBase.POL_BOTH);
+            View(ev, body, 3500, 3700, EventBase.POL_BOTH);
+
+            var fresh = Open(format, body);
+            View(fresh, body, 3500, 3700, EventBase.POL_BOTH);
+            Assert.NotEmpty(fresh.eventList);
+            Assert.Equal(Listed(fresh), Listed(ev));
+        }
+
+        [Fact]
+        public void Select_CountsTheEventsDrawnAsSelected_VectorsIncluded() {
+            var body = Series(EventBase.FMT_EVT30);
+            var ev = Open(EventBase.FMT_EVT30, body);
+            // x 105..108 are the single events k=95..98, x 109, 120 and 121 the last vectors'.
+            ev.setSelectedArea(105, 0, 121, 100);
+            View(ev, body, 6100, 6600, EventBase.POL_BOTH);
+
+            Assert.Equal(Drawn(ev, EventBase.ATTR_SELECTED), ev.numSelectedPosEvent + ev.numSelectedNegEvent);
+            Assert.Equal(5, ev.numSelectedPosEvent);
+            Assert.Equal(2, ev.numSelectedNegEvent);
+        }
+
+        [Theory]
+        [InlineData(0x00)]
+        [InlineData(0x80)]
+        public void Open_Evt30PastThe24BitWrap_KeepsTheEndTimeAndSeeksIntoTheLaterPart(int lastVect8) {
+            var b = new Body();
+            for (int k=0; k<=78; k++) {
+                ulong t = 1000000 + 250000 * (ulong)k;     // 1s .. 20.5s
+                b.Time30(t);
+                if (k < 78) b.Event30(k, 30, k % 2);
+                else b.Vector30(k, 30, 1, 0x3, lastVect8);
+            }
+            var body = b.ToArray();
+            var ev = Open(EventBase.FMT_EVT30, body);
+            Assert.Equal(1000000UL, ev.beginTime);
+            Assert.Equal(20500000UL, ev.lastTime);
+
+            View(ev, body, 18000000, 18000100, EventBase.POL_BOTH);
+            var e = Assert.Single(ev.eventList);
+            Assert.Equal(68, e.x);
         }
     }
 }
