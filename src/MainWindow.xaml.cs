@@ -21,8 +21,7 @@ namespace EBEditor
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Holds the whole raw file, header included, but only the first rawDataLength bytes (the
-        /// body after the header) are filled and decoded.
+        /// Holds the body of the raw file, the bytes after the header, all of which are decoded.
         /// </summary>
         byte[] rawData;
         int rawDataLength;
@@ -297,8 +296,8 @@ namespace EBEditor
                 }
 
                 // Caps the document size. The check runs after each add, so the loop stops once
-                // the count passes 5000.
-                if (numEvent>5000)
+                // 5000 are shown.
+                if (numEvent>=5000)
                 {
                     tb_status.Text = "イベントが多いので先頭の5000個まで表示します";
                     break;
@@ -600,8 +599,8 @@ namespace EBEditor
                                 s = s.Substring(i + 1, s.Length - i - 1);
                                 i = s.IndexOf(",");
                                 uint t;
-                                // With no fourth comma the rest of the line is the term. In that
-                                // case s is not shortened and is also passed on as the comment.
+                                // With no fourth comma the rest of the line is the term, and the
+                                // comment is empty.
                                 if (i>0)
                                 {
                                     t = getTimeFromStr(s.Substring(0, i));
@@ -610,6 +609,7 @@ namespace EBEditor
                                 else
                                 {
                                     t = getTimeFromStr(s);
+                                    s = "";
                                 }
 
                                 ebGuideList.Add(new EbGuide(n, rect, st, t, s));
@@ -892,8 +892,8 @@ namespace EBEditor
 
                     // ボディを読み込む
                     System.IO.FileInfo info = new System.IO.FileInfo(rawFilename);
-                    rawData = new byte[info.Length];
-                    rawDataLength = fs.Read(rawData, 0, (int)info.Length);
+                    rawData = new byte[info.Length - fs.Position];
+                    rawDataLength = fs.Read(rawData, 0, rawData.Length);
                     tb_fileSize.Text = String.Format("{0:#,0}", rawDataLength);
 
                     // ファイルストリームを閉じる
@@ -903,6 +903,10 @@ namespace EBEditor
                 {
                     return;
                 }
+            }
+            else
+            {
+                return;
             }
 
             // イベント情報をクリアする
