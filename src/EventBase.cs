@@ -100,7 +100,8 @@ namespace EBEditor {
             e1.p = e.p;
             e1.x = e.x;
             e1.y = e.y;
-            e1.t = e.t;
+            // The extended time, since e.t holds only the format's low 24 or 34 bits.
+            e1.t = this.currTime;
             this.eventList.Add(e1);
         }
         public void resetDecoder(int format) {
@@ -284,7 +285,7 @@ namespace EBEditor {
         private int timeToOffset(ulong t) {
             if (t < this.beginTime) return 0;
             ulong span = (t - this.beginTime) / 100;
-            int offset = (span >= (ulong)(this.numIndex-1)) ? this.numIndex-1 : (int)span;
+            int offset = (span >= (ulong)this.numIndex) ? this.numIndex-1 : (int)span;
             return (offset < 0) ? 0 : offset;
         }
 
@@ -700,10 +701,11 @@ namespace EBEditor {
 
         /// <summary>
         /// Builds the time index for 4-byte words. It can be called on successive chunks, since
-        /// partial words carry over in prevData and byteCnt. lastIdx restarts at 0 on each call.
+        /// partial words carry over in prevData and byteCnt. lastIdx resumes at the last filled
+        /// slot.
         /// </summary>
         public void generateIndex_20(byte[] rawData, int from, int length) {
-            int lastIdx = 0;
+            int lastIdx = (this.numIndex > 0) ? this.numIndex-1 : 0;
 
             for (int i=from; i<from+length; i++) {
                 this.prevData |= ((ulong)rawData[i] << (this.byteCnt * 8));
@@ -782,7 +784,7 @@ namespace EBEditor {
                 this.lastTime = this.currTime;
         }
         public void generateIndex_21(byte[] rawData, int from, int length) {
-            int lastIdx = 0;
+            int lastIdx = (this.numIndex > 0) ? this.numIndex-1 : 0;
 
             for (int i=from; i<from+length; i++) {
                 this.prevData |= ((ulong)rawData[i] << (this.byteCnt * 8));
@@ -838,6 +840,7 @@ namespace EBEditor {
                     this.lastTime = this.currTime;
                 }
                 this.e.p = ((data & 0x0800) != 0) ? (byte)1: (byte)0;
+                this.e.x = (ushort)(data & 0x07FF);
                 this.addNumEvent(1, 1, this.e);
                 this.prev_cmd = this.curr_cmd;
                 break;
@@ -895,7 +898,7 @@ namespace EBEditor {
         /// event updated it.
         /// </summary>
         public void generateIndex_30(byte[] rawData, int from, int length) {
-            int lastIdx = 0;
+            int lastIdx = (this.numIndex > 0) ? this.numIndex-1 : 0;
 
             for (int i=from; i<from+length; i++) {
                 this.prevData |= ((ulong)rawData[i] << (this.byteCnt * 8));

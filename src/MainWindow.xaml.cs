@@ -335,7 +335,9 @@ namespace EBEditor
         {
             var sdlg = new System.Windows.Forms.SaveFileDialog();
             // The default name is the raw file name with its directory and last extension removed.
-            // A raw file must already be open, because rawFilename is only set in menu_open_Click.
+            // Before a raw file is opened (rawFilename is only set in menu_open_Click) there is
+            // nothing to save.
+            if (rawFilename == null) return;
             string s = rawFilename.Substring(rawFilename.LastIndexOf("\\") + 1);
             s = s.Substring(0, s.LastIndexOf("."));
             if (eventKind == SELECTED_EVENT)
@@ -352,8 +354,8 @@ namespace EBEditor
             sdlg.RestoreDirectory = true;
             sdlg.CheckFileExists = false;
 
-            // Rows are written as "t,x,y,N|P" with no header line. Any I/O error is swallowed, and
-            // no message is shown.
+            // Rows are written as "t,x,y,N|P" with no header line. An I/O error is shown in a
+            // message box.
             if (sdlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // ファイルに保存する
@@ -393,8 +395,9 @@ namespace EBEditor
 
                     sw.Close();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message, "CSVファイルに保存できませんでした");
                 }
             }
         }
@@ -574,8 +577,8 @@ namespace EBEditor
                     // correctly.
                     System.IO.StreamReader sr = new System.IO.StreamReader(odlg.FileName, Encoding.GetEncoding("shift_jis"));
 
-                    // The old list is cleared before parsing. If a line throws, the entries read
-                    // up to that point stay in the list and the display is not refreshed.
+                    // The old list is cleared before parsing. If a line throws, the error is shown
+                    // and the entries read up to that point stay in the list and are displayed.
                     ebGuideList.Clear();
 
                     string s;
@@ -616,10 +619,11 @@ namespace EBEditor
                             }
                         }
                     }
+                    sr.Close();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    return;
+                    MessageBox.Show(ex.Message, "CSVファイルを読み込めませんでした");
                 }
             }
             else
@@ -743,7 +747,7 @@ namespace EBEditor
             }
 
             // Viewスライダを設定する
-            ulong newpos = g.startTime * 1000 + g.term * 500 - t / 2;
+            long newpos = (long)g.startTime * 1000 + (long)g.term * 500 - (long)(t / 2);
             sl_viewPosition.Value = newpos;
 
             // zoomスライダを決定する
@@ -888,7 +892,11 @@ namespace EBEditor
 
                     // ヘッダを解析する
                     if (!fsReadHeader(fs))
+                    {
+                        fs.Close();
+                        this.Cursor = null;
                         return;
+                    }
 
                     // ボディを読み込む
                     System.IO.FileInfo info = new System.IO.FileInfo(rawFilename);
@@ -899,8 +907,10 @@ namespace EBEditor
                     // ファイルストリームを閉じる
                     fs.Close();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    this.Cursor = null;
+                    MessageBox.Show(ex.Message, "RAWファイルを読み込めませんでした");
                     return;
                 }
             }
@@ -923,8 +933,9 @@ namespace EBEditor
 
             sl_viewPosition.Minimum = ev.beginTime;
             // The position slider is limited so that the window position plus the chosen range
-            // stays within the recording.
-            sl_viewPosition.Maximum = ev.lastTime - viewRangeTime[cb_viewRange.SelectedIndex];
+            // stays within the recording. A recording shorter than the range gives a maximum below
+            // the minimum, which the slider raises to the minimum.
+            sl_viewPosition.Maximum = (double)ev.lastTime - viewRangeTime[cb_viewRange.SelectedIndex];
             updateMainTimeBar();
 
             updateSubTimeBar();
@@ -1121,7 +1132,7 @@ namespace EBEditor
 
             // Changing the range moves the slider maximum, and paging by LargeChange or
             // SmallChange steps by exactly one window.
-            sl_viewPosition.Maximum = ev.lastTime - range;
+            sl_viewPosition.Maximum = (double)ev.lastTime - range;
             sl_viewPosition.LargeChange = range;
             sl_viewPosition.SmallChange = range;
 
@@ -1352,6 +1363,9 @@ namespace EBEditor
         /// </summary>
         private void img_view_MouseUp(object sender, MouseButtonEventArgs e)
         {
+            // Only the end of a left-button drag sets the selection, so a right click that
+            // cleared it does not bring it back.
+            if (!bMouseDown) return;
             bMouseDown = false;
 
             // Selection bounds are truncated to whole pixels. The selected counts shown below come

@@ -158,6 +158,37 @@ namespace EBEditor.Tests {
             View(ev, body, 18000000, 18000100, EventBase.POL_BOTH);
             var e = Assert.Single(ev.eventList);
             Assert.Equal(68, e.x);
+            Assert.Equal(18000000UL, e.t);
+        }
+
+        [Theory]
+        [InlineData(EventBase.FMT_EVT20)]
+        [InlineData(EventBase.FMT_EVT21)]
+        [InlineData(EventBase.FMT_EVT30)]
+        public void Open_IndexBuiltInTwoChunks_SeeksAsOneBuiltAtOnce(int format) {
+            var body = Series(format);
+            int half = body.Length / 2 + 1;
+            var ev = new EventBase(EventBase.FMT_EVT30);
+            ev.resetDecoder(format);
+            ev.clearIndex();
+            ev.generateIndex(body, 0, half);
+            ev.generateIndex(body, half, body.Length - half);
+            View(ev, body, 3100, 3200, EventBase.POL_BOTH);
+
+            var whole = Open(format, body);
+            View(whole, body, 3100, 3200, EventBase.POL_BOTH);
+            Assert.Equal(Listed(whole), Listed(ev));
+        }
+
+        [Fact]
+        public void View_Evt30WithNoIndexEntry_SeeksFarPastTheStartFromByteZero() {
+            // Events before any time word leave beginTime at 0, so no index entry is written.
+            var body = new Body().Event30(1, 2, 1).Event30(3, 4, 0).ToArray();
+            var ev = Open(EventBase.FMT_EVT30, body);
+            Assert.Equal(0, ev.numIndex);
+
+            View(ev, body, 200000000, 200000100, EventBase.POL_BOTH);
+            Assert.Equal("0:1,2,1 0:3,4,0", Listed(ev));
         }
     }
 }
