@@ -380,7 +380,7 @@ namespace EBEditor {
                 }
                 break;
             case EVT21_TIME_HIGH:
-                this.e.t = (ulong)((data & EVT21_HTIM_MASK) >> EVT21_HTIM_SFT) << 6;
+                this.e.t = ((data & EVT21_HTIM_MASK) >> EVT21_HTIM_SFT) << 6;
                 this.updateTime_34(this.e.t);
                 break;
             case EXT21_TRIGGER:
@@ -485,7 +485,7 @@ namespace EBEditor {
                 this.prev_cmd = curr_cmd;
                 break;
             case EVT_TIME_LOW:
-                e.t = (uint)(((uint)(e.t & 0xFFF000)) | (data & 0x0FFF));
+                e.t = (e.t & 0xFFF000) | (uint)(data & 0x0FFF);
                 this.updateTime_24((uint)e.t);
                 // The limit is checked only on time words, so every event up to the next time word
                 // is still decoded.
@@ -493,10 +493,9 @@ namespace EBEditor {
                 this.prev_cmd = curr_cmd;
                 break;
             case EVT_TIME_HIGH:
-                uint tl = (uint)(data & 0x0FFF);
                 // A HIGH word sets bits 12..23 and clears the low 12 bits. Example: payload 0x123
                 // gives 0x123000.
-                e.t = tl << 12;
+                e.t = (uint)((data & 0x0FFF) << 12);
                 this.updateTime_24((uint)e.t);
                 if (this.currTime >= timeLimit) return true;
                 this.prev_cmd = curr_cmd;
@@ -504,7 +503,7 @@ namespace EBEditor {
             case CONTINUED_4:
                 // Replays the previous command with this word's payload bits ORed in. The
                 // recursion is only one level deep because prev_cmd is never a continuation code.
-                if (decodeSub_30((ushort)(this.prev_cmd | (ushort)(data & 0x000F)), timeLimit, polarity)) return true;
+                if (decodeSub_30((ushort)(this.prev_cmd | (data & 0x000F)), timeLimit, polarity)) return true;
                 break;
             case CONTINUED_12:
                 if (decodeSub_30((ushort)(this.prev_cmd | (data & 0x0FFF)), timeLimit, polarity)) return true;
@@ -554,9 +553,7 @@ namespace EBEditor {
                 this.prevData |= (ulong)rawData[i] << (this.byteCnt*8);
                 this.byteCnt++;
                 if (this.byteCnt >= 2) {
-                    ushort evt;
-                    evt = (ushort)this.prevData;
-                    if (decodeSub_30(evt, timeTo, polarity)) {
+                    if (decodeSub_30((ushort)this.prevData, timeTo, polarity)) {
                         return;
                     }
                     this.prevData = 0;
@@ -637,7 +634,7 @@ namespace EBEditor {
             this.indexArray[0].idx = 0;
             this.indexArray[0].x = 0;
             this.indexArray[0].y = 0;
-            this.indexArray[0].p = 0xFF;
+            this.indexArray[0].p = ATTR_NONE;
             this.indexArray[0].t = 0;
             this.numIndex = 0;
             this.beginTime = 0;
@@ -868,7 +865,7 @@ namespace EBEditor {
                 this.prev_cmd = this.curr_cmd;
                 break;
             case EVT_TIME_LOW:
-                this.e.t = (uint)(((uint)(this.e.t & 0xFFF000)) | (data & 0x0FFF));
+                this.e.t = (this.e.t & 0xFFF000) | (uint)(data & 0x0FFF);
                 this.updateTime_24((uint)this.e.t);
                 this.prev_cmd = this.curr_cmd;
                 break;
@@ -878,7 +875,7 @@ namespace EBEditor {
                 this.prev_cmd = this.curr_cmd;
                 break;
             case CONTINUED_4:
-                this.indexSub_30((ushort)(this.prev_cmd | (ushort)(data & 0x000F)));
+                this.indexSub_30((ushort)(this.prev_cmd | (data & 0x000F)));
                 break;
             case CONTINUED_12:
                 this.indexSub_30((ushort)(this.prev_cmd | (data & 0x0FFF)));
