@@ -185,7 +185,7 @@ namespace EBEditor
         /// <summary>
         /// EventBaseのインスタンス
         /// </summary>
-        EventBase ev = new EventBase(2);
+        EventBase ev = new EventBase(EventBase.FMT_EVT30);
 
 
         /// <summary>
@@ -984,17 +984,17 @@ namespace EBEditor
 
                 if (s.Contains("evt 3.0"))
                 {
-                    ev.resetDecoder(2);
+                    ev.resetDecoder(EventBase.FMT_EVT30);
                     tb_format.Text = "EVT 3.0";
                 }
                 else if (s.Contains("evt 2.1"))
                 {
-                    ev.resetDecoder(1);
+                    ev.resetDecoder(EventBase.FMT_EVT21);
                     tb_format.Text = "EVT 2.1";
                 }
                 else if (s.Contains("evt 2.0"))
                 {
-                    ev.resetDecoder(0);
+                    ev.resetDecoder(EventBase.FMT_EVT20);
                     tb_format.Text = "EVT 2.0";
                     bLoop = false;
                 }
@@ -1293,7 +1293,7 @@ namespace EBEditor
         }
 
 
-        System.Drawing.Bitmap bmp_view = new System.Drawing.Bitmap(640, 480);
+        System.Drawing.Bitmap bmp_view = new System.Drawing.Bitmap(EventBase.IMG_WIDTH, EventBase.IMG_HEIGHT);
         private Point downPos;
         private Point minPos;
         private Point maxPos;
@@ -1414,27 +1414,28 @@ namespace EBEditor
             System.Drawing.Color sdcColorRed = System.Drawing.Color.FromArgb(255, 255, 0, 0);           // has_selected_event_pos
             System.Drawing.Color sdcColorNeg = System.Drawing.Color.FromArgb(255, 30, 37, 52);          // has_event=1
             System.Drawing.Color sdcColorPos = System.Drawing.Color.FromArgb(255, 64, 126, 200);            // has_event=0
-            for (int y = 0; y < 480; y++)
+            for (int y = 0; y < EventBase.IMG_HEIGHT; y++)
             {
-                for (int x = 0; x < 640; x++)
+                for (int x = 0; x < EventBase.IMG_WIDTH; x++)
                 {
                     byte data = ev.image[y,x];
 
-                    // Pixel codes: 255 is drawn white, any value with bit 2 set red, 1 dark and 0
-                    // blue. Any other value leaves the pixel from the previous frame.
-                    if (data == 255)
+                    // Pixel codes: ATTR_NONE is drawn white, any value with the ATTR_SELECTED bit set
+                    // red, ATTR_POSITIVE dark and ATTR_NEGATIVE blue. Any other value leaves the pixel
+                    // from the previous frame.
+                    if (data == EventBase.ATTR_NONE)
                     {
                         bmp_view.SetPixel(x, y, sdcColorBlack);
                     }
-                    else if ((data & 2) != 0)
+                    else if ((data & EventBase.ATTR_SELECTED) != 0)
                     {
                         bmp_view.SetPixel(x, y, sdcColorRed);
                     }
-                    else if (data == 1)
+                    else if (data == EventBase.ATTR_POSITIVE)
                     {
                         bmp_view.SetPixel(x, y, sdcColorNeg);
                     }
-                    else if (data == 0)
+                    else if (data == EventBase.ATTR_NEGATIVE)
                     {
                         bmp_view.SetPixel(x, y, sdcColorPos);
                     }
