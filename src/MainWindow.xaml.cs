@@ -254,8 +254,8 @@ namespace EBEditor
             FlowDocument doc = new FlowDocument();
             Paragraph para = new Paragraph();
 
-            Brush negColor = new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 37, 52));
-            Brush posColor = new SolidColorBrush(System.Windows.Media.Color.FromRgb(64, 126, 200));
+            Brush posColor = new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 37, 52));
+            Brush negColor = new SolidColorBrush(System.Windows.Media.Color.FromRgb(64, 126, 200));
 
             int numEvent = 0;   // 表示イベント数
 
@@ -290,7 +290,7 @@ namespace EBEditor
                     // Polarity 0 is labelled "N", and any other value is labelled "P".
                     string s = ee.p == 0 ? "N" : "P";
                     Run run = new Run(string.Format("{0:#,0}us ({1},{2}) {3}\n", ee.t, ee.x, ee.y, s));
-                    run.Foreground = ee.p == 0 ? posColor : negColor;
+                    run.Foreground = ee.p == 0 ? negColor : posColor;
                     para.Inlines.Add(run);
                     numEvent++;
                 }
@@ -1410,10 +1410,10 @@ namespace EBEditor
 
 
             // viewを更新する
-            System.Drawing.Color sdcColorBlack = System.Drawing.Color.FromArgb(255, 255, 255, 255);     // has_event==255
+            System.Drawing.Color sdcColorWhite = System.Drawing.Color.FromArgb(255, 255, 255, 255);     // has_event==255
             System.Drawing.Color sdcColorRed = System.Drawing.Color.FromArgb(255, 255, 0, 0);           // has_selected_event_pos
-            System.Drawing.Color sdcColorNeg = System.Drawing.Color.FromArgb(255, 30, 37, 52);          // has_event=1
-            System.Drawing.Color sdcColorPos = System.Drawing.Color.FromArgb(255, 64, 126, 200);            // has_event=0
+            System.Drawing.Color sdcColorPos = System.Drawing.Color.FromArgb(255, 30, 37, 52);          // has_event=1
+            System.Drawing.Color sdcColorNeg = System.Drawing.Color.FromArgb(255, 64, 126, 200);            // has_event=0
             for (int y = 0; y < EventBase.IMG_HEIGHT; y++)
             {
                 for (int x = 0; x < EventBase.IMG_WIDTH; x++)
@@ -1425,7 +1425,7 @@ namespace EBEditor
                     // from the previous frame.
                     if (data == EventBase.ATTR_NONE)
                     {
-                        bmp_view.SetPixel(x, y, sdcColorBlack);
+                        bmp_view.SetPixel(x, y, sdcColorWhite);
                     }
                     else if ((data & EventBase.ATTR_SELECTED) != 0)
                     {
@@ -1433,11 +1433,11 @@ namespace EBEditor
                     }
                     else if (data == EventBase.ATTR_POSITIVE)
                     {
-                        bmp_view.SetPixel(x, y, sdcColorNeg);
+                        bmp_view.SetPixel(x, y, sdcColorPos);
                     }
                     else if (data == EventBase.ATTR_NEGATIVE)
                     {
-                        bmp_view.SetPixel(x, y, sdcColorPos);
+                        bmp_view.SetPixel(x, y, sdcColorNeg);
                     }
                 }
             }
