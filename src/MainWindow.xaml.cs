@@ -311,7 +311,7 @@ namespace EBEditor
         /// <summary>
         /// イベントを表示する(ボタン)
         /// </summary>
-        private void btn_showEvent_Click(object sender, RoutedEventArgs ex)
+        private void btn_showEvent_Click(object sender, RoutedEventArgs e)
         {
             viewAsCsv(cb_eventKind.SelectedIndex);
         }
@@ -405,7 +405,7 @@ namespace EBEditor
         /// <summary>
         /// イベントをCSVファイルに保存する(ボタン)
         /// </summary>
-        private void btn_saveCsv_Click(object sender, RoutedEventArgs ex)
+        private void btn_saveCsv_Click(object sender, RoutedEventArgs e)
         {
             saveAsCsv(cb_eventKind.SelectedIndex);
         }
