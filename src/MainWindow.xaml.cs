@@ -1420,9 +1420,9 @@ namespace EBEditor
                 {
                     byte data = ev.image[y,x];
 
-                    // Pixel codes: ATTR_NONE is drawn white, any value with the ATTR_SELECTED bit set
-                    // red, ATTR_POSITIVE dark and ATTR_NEGATIVE blue. Any other value leaves the pixel
-                    // from the previous frame.
+                    // Pixel codes: ATTR_NONE is drawn white, any value with the ATTR_SELECTED bit
+                    // set red, ATTR_POSITIVE dark and ATTR_NEGATIVE blue. Any other value leaves the
+                    // pixel from the previous frame.
                     if (data == EventBase.ATTR_NONE)
                     {
                         bmp_view.SetPixel(x, y, sdcColorWhite);
